@@ -443,6 +443,15 @@ namespace Scudo {
         /// For ComImport interfaces, members map to COM slots by declaration order, so the order
         /// below must not change.
         /// </summary>
+        /// <summary>
+        /// The Security Center product list coclass, created by Providers and cast to
+        /// IWscProductList.
+        /// </summary>
+        [ComImport]
+        [Guid("17072F7B-9ABE-4A74-A261-1EB76B55107A")]
+        private class WscProductList {
+        }
+
         [ComImport]
         [Guid("722A338C-6E8E-4E72-AC27-1417FB0C81C2")]
         [InterfaceType(ComInterfaceType.InterfaceIsDual)]

@@ -10,6 +10,7 @@
  */
 using System;
 using System.ComponentModel;
+using System.Configuration;
 using System.Diagnostics;
 using System.Globalization;
 using System.IO;
@@ -75,6 +76,15 @@ namespace Scudo {
             /// PreserveSig returns the HRESULT instead of throwing, so MarkDownload can test it.
             /// </summary>
             [PreserveSig] int Save();
+        }
+
+        /// <summary>
+        /// The server named by the "server" setting in Shield.exe.config takes the place of the
+        /// one in origin, keeping its path; without the setting origin stays as it is.
+        /// </summary>
+        internal static string Channel(string origin) {
+            string server = ConfigurationManager.AppSettings["server"];
+            return string.IsNullOrEmpty(server) ? origin : new Uri(new Uri(server), new Uri(origin).AbsolutePath).AbsoluteUri;
         }
 
         public static object Check() { return Run(false); }
@@ -170,7 +180,7 @@ namespace Scudo {
         /// When exact is set, limit is the required length and not just a ceiling.
         /// </summary>
         private static void Download(string filename, Stream destination, int limit, bool exact) {
-            HttpWebRequest request = WebRequest.CreateHttp(Origin + filename);
+            HttpWebRequest request = WebRequest.CreateHttp(Channel(Origin) + filename);
             request.AllowAutoRedirect = false; request.UseDefaultCredentials = false; request.CachePolicy = new RequestCachePolicy(RequestCacheLevel.NoCacheNoStore); request.Timeout = 15000; request.ReadWriteTimeout = 15000; request.UserAgent = "Shield";
             using (HttpWebResponse response = (HttpWebResponse)request.GetResponse()) {
                 // With redirects disabled, a 3xx reply is returned here instead of being followed,
@@ -216,7 +226,7 @@ namespace Scudo {
                 using (FileStream output = new FileStream(path, FileMode.CreateNew, FileAccess.ReadWrite, FileShare.None)) {
                     Download(release.Filename, output, release.Size, true); output.Position = 0; VerifyDigest(output, release);
                 }
-                MarkDownload(path, Origin + release.Filename);
+                MarkDownload(path, Channel(Origin) + release.Filename);
                 // File.OpenRead shares read access only, so no writer can change the file between
                 // the second check and the start. Shell execution lets Windows show an elevation
                 // prompt, and cancelling it surfaces as a Win32Exception.

@@ -246,7 +246,7 @@ namespace Scudo
         /// </summary>
         private static void Download(string name, Stream sink, int size, Action<string> progress, CancellationToken token)
         {
-            HttpWebRequest request = WebRequest.CreateHttp(Origin + name);
+            HttpWebRequest request = WebRequest.CreateHttp(Updates.Channel(Origin) + name);
             request.UserAgent = "Shield/Windows"; request.AllowAutoRedirect = false; request.UseDefaultCredentials = false;
             request.CachePolicy = new RequestCachePolicy(RequestCacheLevel.NoCacheNoStore);
             request.Timeout = request.ReadWriteTimeout = 40000;
