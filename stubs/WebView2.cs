@@ -91,6 +91,7 @@ namespace Microsoft.Web.WebView2.Core {
     public sealed class CoreWebView2 {
         private readonly Control host;
         private bool filtered;
+        private Thread reader;
         internal CoreWebView2(Control host) { this.host = host; Settings = new CoreWebView2Settings(); }
 
         public CoreWebView2Settings Settings { get; private set; }
@@ -146,8 +147,10 @@ namespace Microsoft.Web.WebView2.Core {
             return status;
         }
 
+        /// <summary>One reader for the whole run, however often the host navigates.</summary>
         private void StartInput() {
-            var reader = new Thread(() => {
+            if (reader != null) return;
+            reader = new Thread(() => {
                 string line;
                 while ((line = Console.In.ReadLine()) != null) {
                     string message = line.Trim();

@@ -24,9 +24,9 @@ namespace Scudo.Tests {
         }
 
         /// <summary>An engine folder as the README places it: clamscan.exe and database/.</summary>
-        internal string Engine(string relative) {
+        internal string Engine(string relative, string before = "") {
             string folder = Path.Combine(Root, relative);
-            string scanner = Write(Path.Combine(relative, "clamscan.exe"), "#!/bin/sh\nexec clamscan \"$@\"\n");
+            string scanner = Write(Path.Combine(relative, "clamscan.exe"), "#!/bin/sh\n" + before + "exec clamscan \"$@\"\n");
             Chmod(scanner);
             byte[] bytes = Encoding.ASCII.GetBytes(Infected);
             string md5; using (MD5 hash = MD5.Create()) md5 = BitConverter.ToString(hash.ComputeHash(bytes)).Replace("-", "").ToLowerInvariant();
