@@ -24,7 +24,7 @@ namespace Scudo.Tests {
                     byte[] signature = Encoding.ASCII.GetBytes("firma " + name);
                     Files[name + "-" + version + ".cvd"] = database;
                     Files[name + "-" + version + ".cvd.sign"] = signature;
-                    rows.Append(name + " " + version + " " + database.Length + " " + Hash(database) + " " + signature.Length + " " + Hash(signature) + "\n");
+                    rows.Append(name + " " + version + " " + database.Length + " " + Fixture.Sha256(database) + " " + signature.Length + " " + Fixture.Sha256(signature) + "\n");
                 }
                 byte[] payload = Encoding.ASCII.GetBytes(rows.ToString());
                 Catalog = Encoding.ASCII.GetBytes("{\"payload\":\"" + Convert.ToBase64String(payload) + "\",\"signature\":\"" + Fixture.Sign(key, payload) + "\"}");
@@ -40,10 +40,6 @@ namespace Scudo.Tests {
             internal void Install(string db) {
                 Directory.CreateDirectory(db);
                 foreach (var file in Files) File.WriteAllBytes(Path.Combine(db, file.Key.EndsWith(".cvd") ? file.Key.Split('-')[0] + ".cvd" : file.Key), file.Value);
-            }
-
-            private static string Hash(byte[] data) {
-                using (SHA256 sha = SHA256.Create()) return BitConverter.ToString(sha.ComputeHash(data)).Replace("-", "").ToLowerInvariant();
             }
         }
 

@@ -38,15 +38,17 @@ namespace Scudo.Tests {
 
             internal void Send(string json) { process.StandardInput.WriteLine(json); process.StandardInput.Flush(); }
 
-            internal Dictionary<string, object> Ask(int id, string json) {
-                Send(json);
+            internal Dictionary<string, object> Ask(int id, string json) { Send(json); return Wait(id); }
+
+            /// <summary>The result for id; the progress lines before it are kept in Progress.</summary>
+            internal Dictionary<string, object> Wait(int id) {
                 Dictionary<string, object> reply;
                 while (replies.TryTake(out reply, TimeSpan.FromSeconds(90))) {
                     if (!Equals(reply["id"], id)) continue;
                     if (reply.ContainsKey("result")) return (Dictionary<string, object>)reply["result"];
                     Progress.Add((string)reply["progress"]);
                 }
-                throw new TimeoutException("Nessuna risposta a " + json);
+                throw new TimeoutException("Nessuna risposta a " + id);
             }
 
             public void Dispose() { try { process.Kill(); } catch (InvalidOperationException) { } process.Dispose(); }
@@ -89,7 +91,7 @@ namespace Scudo.Tests {
                     shield.Send("{\"id\":3,\"action\":\"scan\",\"engine\":\"clam\",\"kind\":\"quick\"}");
                     Thread.Sleep(500);
                     Assert.Equal(true, shield.Ask(4, "{\"id\":4,\"action\":\"cancel\"}")["ok"]);
-                    Assert.Equal("Operazione interrotta.", shield.Ask(3, "{\"id\":0}")["message"]);
+                    Assert.Equal("Operazione interrotta.", shield.Wait(3)["message"]);
                     Assert.Equal("Firma del catalogo non valida. Aggiornamento bloccato.", shield.Ask(5, "{\"id\":5,\"action\":\"check\"}")["message"]);
                     Assert.Equal("Catalogo delle firme non valido. Aggiornamento bloccato.", shield.Ask(6, "{\"id\":6,\"action\":\"clamUpdate\"}")["message"]);
                     Assert.Equal("Comando non disponibile.", shield.Ask(7, "{\"id\":7,\"action\":\"scan\",\"engine\":\"altro\",\"kind\":\"quick\"}")["message"]);

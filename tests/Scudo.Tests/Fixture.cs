@@ -44,6 +44,10 @@ namespace Scudo.Tests {
             return json.Deserialize<Dictionary<string, object>>(value as string ?? json.Serialize(value));
         }
 
+        internal static string Sha256(byte[] data) {
+            using (SHA256 sha = SHA256.Create()) return BitConverter.ToString(sha.ComputeHash(data)).Replace("-", "").ToLowerInvariant();
+        }
+
         internal static RSACryptoServiceProvider Key() { return new RSACryptoServiceProvider(3072); }
 
         internal static string Sign(RSACryptoServiceProvider key, byte[] data) {

@@ -14,10 +14,9 @@ namespace Scudo.Tests {
         [Fact]
         public void SignedCatalogNamesTheSetupThatVerifySetupAccepts() {
             string setup = typeof(UpdatesTests).Assembly.Location.Replace("Scudo.Tests.dll", "Shield-Setup-1.0.2.exe");
-            string digest; int size;
-            using (FileStream stream = File.OpenRead(setup)) using (SHA256 sha = SHA256.Create()) { size = (int)stream.Length; digest = BitConverter.ToString(sha.ComputeHash(stream)).Replace("-", "").ToLowerInvariant(); }
+            byte[] bytes = File.ReadAllBytes(setup);
             using (var key = Fixture.Key()) {
-                Updates.Release release = Updates.VerifyCatalog(Catalog(key, "1.0.2", size, digest), key.ToXmlString(false), "1.0.2");
+                Updates.Release release = Updates.VerifyCatalog(Catalog(key, "1.0.2", bytes.Length, Fixture.Sha256(bytes)), key.ToXmlString(false), "1.0.2");
                 Assert.Equal("Shield-Setup-1.0.2.exe", release.Filename);
                 using (FileStream stream = File.OpenRead(setup)) Updates.VerifySetup(stream, release);
                 release.Version = "1.0.3";
