@@ -267,16 +267,16 @@ namespace Scudo {
         private static List<Threat> ReadThreats(out int? totalActive) {
             totalActive = null;
             var result = new List<Threat>();
-            var levels = new[] { "Sconosciuta", "Bassa", "Moderata", "Alta", "Grave" };
+            var levels = new[] { "Sconosciuta", "Bassa", "Moderata", "Sconosciuta", "Alta", "Grave" };
             try {
                 using (var searcher = Query(
                     "SELECT ThreatName, IsActive, SeverityID FROM MSFT_MpThreat"))
                 using (ManagementObjectCollection results = searcher.Get())
                     foreach (ManagementObject row in results)
                     using (row) {
-                        // A null SeverityID converts to 0, which is "Sconosciuta". Out-of-range
-                        // values fall back to index 0 as well, so 7 also gives "Sconosciuta",
-                        // while 3 gives "Alta".
+                        // A null SeverityID converts to 0, which is "Sconosciuta". Defender's IDs
+                        // skip 3 (4 is high, 5 severe), so 3 and out-of-range values such as 7
+                        // give "Sconosciuta" too.
                         byte severity = Convert.ToByte(row["SeverityID"],
                             CultureInfo.InvariantCulture);
                         result.Add(new Threat {
