@@ -36,11 +36,11 @@ namespace Scudo {
         private const long Hour = 3600000L;
         private readonly string file;
 
-        /// <summary>[JP]毎回の系時間違いが更新結果に映らないように／[EN] Due times use a stable time source.</summary>
+        /// <summary>Milliseconds since Epoch, the scale of every stamp in Plan.</summary>
         internal static long Now { get { return (long)(DateTime.UtcNow - Epoch).TotalMilliseconds; } }
         internal static string Data { get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Ixvedor", "Scudo"); } }
         private static string Client { get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Programs", "Ixvedor Tech", "Scudo", "Shield.exe"); } }
-        /// <summary>[JP]名称はバージョンや SID と衝突しない／[EN] The task name stays stable independently of version and SID.</summary>
+        /// <summary>The name of one user's task; legacy gives the name the older client registered.</summary>
         internal static string TaskName(string sid, bool legacy) { return "Ixvedor Tech - " + (legacy ? "Scudo" : "Shield") + " - Aggiornamenti " + sid; }
 
         /// <summary>
@@ -48,11 +48,11 @@ namespace Scudo {
         /// </summary>
         internal Schedule(string directory) { file = Path.Combine(directory, "aggiornamenti.json"); }
 
-        /// <summary>[JP]変更と実行判定の窓を閉じる専用ミューテックス／[EN] Dedicated mutex closing the change and due windows.</summary>
-        internal static System.Threading.Mutex Lock() {
+        /// <summary>Takes the session's schedule mutex without waiting, so a change and a due check never overlap.</summary>
+        internal static Mutex Lock() {
             // The mutex is created unowned; ownership comes only from the non-blocking WaitOne
             // below.
-            System.Threading.Mutex mutex = new System.Threading.Mutex(false, @"Local\IxvedorTech.Scudo.Schedule");
+            Mutex mutex = new Mutex(false, @"Local\IxvedorTech.Scudo.Schedule");
             try { if (mutex.WaitOne(0)) return mutex; }
             catch (AbandonedMutexException) { return mutex; }
             mutex.Dispose();
@@ -62,7 +62,7 @@ namespace Scudo {
         internal static T Exclusive<T>(Func<T> action) {
             // The mutex is released before the using block disposes it, and this happens even when
             // action throws.
-            using (System.Threading.Mutex mutex = Lock()) { try { return action(); } finally { mutex.ReleaseMutex(); } }
+            using (Mutex mutex = Lock()) { try { return action(); } finally { mutex.ReleaseMutex(); } }
         }
 
         internal Plan Read() {
@@ -128,7 +128,7 @@ namespace Scudo {
             throw new IOException("Un’altra attività usa lo stesso nome.");
         }
 
-        /// <summary>[JP]先に旧タスクを外し、復元処理を返す／[EN] Detach the legacy task first and return its restoration.</summary>
+        /// <summary>Deletes the legacy task, if it is ours, and returns the action that registers it again.</summary>
         internal Action DetachLegacy() {
             string sid;
             // The task name and principal use the current user's SID.
@@ -149,7 +149,7 @@ namespace Scudo {
             } finally { Marshal.FinalReleaseComObject(service); }
         }
 
-        /// <summary>[JP]安全な設定は昇格せずに書く／[EN] Safe settings are written without elevation.</summary>
+        /// <summary>Creates, updates or deletes the user's task and returns whether Task Scheduler reports it enabled.</summary>
         private static bool TaskEnabled(bool enable) {
             // Enabling with no installed client reports not registered without contacting Task
             // Scheduler.
@@ -178,7 +178,7 @@ namespace Scudo {
             }
             finally { Marshal.FinalReleaseComObject(service); }
         }
-        /// <summary>[JP]内部インスタンスの重複実行を禁止／[EN] One running instance prevents re-entrancy.</summary>
+        /// <summary>The task runs Client hourly, and optionally at logon; a start is skipped while a run is going.</summary>
         internal static dynamic Definition(dynamic service, string sid, bool atLogin) {
             dynamic definition = service.NewTask(0);
             definition.RegistrationInfo.Author = "Ixvedor Tech";
@@ -194,11 +194,11 @@ namespace Scudo {
             definition.Settings.MultipleInstances = 2;
             // Each run is capped at 45 minutes.
             definition.Settings.ExecutionTimeLimit = "PT45M";
-            dynamic schedule = definition.Triggers.Create(1);
+            dynamic clock = definition.Triggers.Create(1);
             // The first start is two minutes ahead in local time and repeats hourly; Plan.Due
             // decides whether a given run does any work.
-            schedule.StartBoundary = DateTime.Now.AddMinutes(2).ToString("yyyy-MM-dd'T'HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture);
-            schedule.Repetition.Interval = "PT1H";
+            clock.StartBoundary = DateTime.Now.AddMinutes(2).ToString("yyyy-MM-dd'T'HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture);
+            clock.Repetition.Interval = "PT1H";
             // The optional logon trigger fires two minutes after that user logs in.
             if (atLogin) { dynamic login = definition.Triggers.Create(9); login.UserId = sid; login.Delay = "PT2M"; }
             dynamic action = definition.Actions.Create(0);
@@ -213,8 +213,8 @@ namespace Scudo {
                 Plan plan = Read();
                 // An update is flagged only when latest parses as a version newer than the running
                 // assembly, so a null or malformed latest gives false.
-                long now = Now; Version remote; bool notice = Version.TryParse(plan.latest, out remote) && remote > Assembly.GetExecutingAssembly().GetName().Version;
-                return new { ok = true, plan = plan, appDue = plan.Due(true, now), dbDue = plan.Due(false, now), available = notice };
+                long now = Now; Version remote;
+                return new { ok = true, plan, appDue = plan.Due(true, now), dbDue = plan.Due(false, now), available = Version.TryParse(plan.latest, out remote) && remote > Assembly.GetExecutingAssembly().GetName().Version };
             } catch { return new { ok = false, message = "Impossibile leggere le preferenze degli aggiornamenti." }; }
         }
 
@@ -284,14 +284,14 @@ namespace Scudo {
             }
         }
 
-        /// <summary>[JP]失敗した検査へ再試行開始時刻を付与／[EN] Attach a retry start time to failed checks.</summary>
+        /// <summary>Runs each due check for the scheduled job and returns 1 when one failed, else 0.</summary>
         internal int Tick(Func<object> app, Func<bool> installed, Func<object> db) {
             return Exclusive(delegate {
                 Plan plan = Read();
                 // Returns 0 without checking when background is off, both auto flags are off, or a
                 // migration is pending.
                 if (!plan.Requested || plan.pending) return 0;
-                Int32 failed = 0;
+                int failed = 0;
                 if (plan.Due(true, Now)) {
                     // Record saves its own copy of the plan, so failure is detected by re-reading
                     // the file for a nonzero error stamp.
@@ -307,7 +307,7 @@ namespace Scudo {
             });
         }
 
-        /// <summary>[JP]登録済みタスクのインスタンスを開始／[EN] Start the instance of the registered task.</summary>
+        /// <summary>The work of Shield.exe /scheduled, run by the task.</summary>
         internal static int Background() {
             // Returns 2 without checking when this process is not the expected client or runs with
             // administrator rights.
