@@ -10,16 +10,10 @@
 using System;
 using System.Text;
 using System.IO;
-using System.IO.Compression;
 using System.Runtime.InteropServices;
 using System.Web.Script.Serialization;
-using System.Reflection.Emit;
-using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
 using System.Security.Principal;
-using System.Security.AccessControl;
 using System.Threading;
-using System.Windows.Forms;
 namespace Scudo
 {
     internal sealed class Schedule
@@ -80,35 +74,35 @@ namespace Scudo
         /// Tries the session-local named mutex without waiting; an abandoned mutex still counts as
         /// acquired, and a busy one raises IOException.
         /// </summary>
-        internal static System.Threading.Mutex Lock()
+        internal static Mutex Lock()
         {
-            var m = new System.Threading.Mutex(false, @"Local\IxvedorTech.Scudo.Schedule");
-            try { if (m.WaitOne(0)) { return m; } }
-            catch (System.Threading.AbandonedMutexException) { return m; }
-            m.Dispose();
+            var mutex = new Mutex(false, @"Local\IxvedorTech.Scudo.Schedule");
+            try { if (mutex.WaitOne(0)) { return mutex; } }
+            catch (AbandonedMutexException) { return mutex; }
+            mutex.Dispose();
             throw new IOException("Controllo automatico in corso. Riprova fra poco.");
         }
         internal static T Exclusive<T>(Func<T> action)
         {
             // Releases ownership before the using block disposes the handle, even when action
             // throws.
-            using (var m = Lock()) { try { return action(); } finally { m.ReleaseMutex(); } }
+            using (var mutex = Lock()) { try { return action(); } finally { mutex.ReleaseMutex(); } }
         }
         internal Plan Read()
         {
             // With no file yet, both checks default to on and every other field to false, zero or
             // null.
             if (!File.Exists(file)) { return new Plan { auto = true, autoDb = true }; }
-            using (var s = new FileStream(file, FileMode.Open, FileAccess.Read,
-                FileShare.Read | FileShare.Delete)) using (var r = new StreamReader(s))
+            using (var stream = new FileStream(file, FileMode.Open, FileAccess.Read,
+                FileShare.Read | FileShare.Delete)) using (var reader = new StreamReader(stream))
             {
                 // Files over 8 KB are refused before they are parsed.
-                if (s.Length > 8192) { throw new InvalidDataException(); }
-                var p = new JavaScriptSerializer().Deserialize<Plan>(r.ReadToEnd());
+                if (stream.Length > 8192) { throw new InvalidDataException(); }
+                var stored = new JavaScriptSerializer().Deserialize<Plan>(reader.ReadToEnd());
                 // JSON that holds only null deserializes to null, and this is treated as invalid
                 // data.
-                if (p == null) { throw new InvalidDataException(); }
-                return p;
+                if (stored == null) { throw new InvalidDataException(); }
+                return stored;
             }
         }
         internal void Save(Plan plan)
@@ -145,7 +139,7 @@ namespace Scudo
             // FileNotFoundException case is.
             try { existing = root.GetTask(name); }
             catch (FileNotFoundException) { return null; }
-            catch (System.Runtime.InteropServices.COMException exception) { if (exception.ErrorCode == -2147024894) { return null; } throw; }
+            catch (COMException exception) { if (exception.ErrorCode == -2147024894) { return null; } throw; }
             int count = (int)existing.Definition.Actions.Count;
             // Task Scheduler collections start at 1. The task counts as ours only with exactly one
             // exec action whose path matches (case-insensitive) and whose arguments equal Argument
@@ -195,43 +189,42 @@ namespace Scudo
                     if (task != null) { root.DeleteTask(name, 0); }
                     return false;
                 }
-                dynamic existing = task;
                 // Creates when no owned task exists, updates otherwise.
-                int mode = existing == null ? 2 : 4;
-                dynamic task2;
-                try { task2 = root.RegisterTaskDefinition(name,
+                int mode = task == null ? 2 : 4;
+                dynamic registered;
+                try { registered = root.RegisterTaskDefinition(name,
                     Definition(service, sid, true), mode, sid, null, 3, null); }
                 catch (UnauthorizedAccessException)
                 {
                     // If the logon trigger is refused, registration is retried with only the
                     // hourly trigger.
-                    task2 = root.RegisterTaskDefinition(name,
+                    registered = root.RegisterTaskDefinition(name,
                         Definition(service, sid, false), mode, sid, null, 3, null);
                 }
-                return (bool)task2.Enabled;
+                return (bool)registered.Enabled;
             }
             finally { Marshal.FinalReleaseComObject(service); }
         }
         internal static object Definition(dynamic service, string sid, bool atLogin)
         {
-            dynamic d = service.NewTask(0);
-            d.RegistrationInfo.Author = "Ixvedor Tech";
-            d.RegistrationInfo.Description = "Shield controlla le scadenze locali. Verifica le firme ogni giorno e il catalogo dell’app ogni sette giorni su ixvedor.it.";
-            d.Principal.UserId = sid; d.Principal.LogonType = 3; d.Principal.RunLevel = 0;
-            d.Settings.StartWhenAvailable = true; d.Settings.DisallowStartIfOnBatteries = false;
-            d.Settings.StopIfGoingOnBatteries = false; d.Settings.MultipleInstances = 2;
-            d.Settings.ExecutionTimeLimit = "PT45M";
-            dynamic clock = d.Triggers.Create(1);
+            dynamic definition = service.NewTask(0);
+            definition.RegistrationInfo.Author = "Ixvedor Tech";
+            definition.RegistrationInfo.Description = "Shield controlla le scadenze locali. Verifica le firme ogni giorno e il catalogo dell’app ogni sette giorni su ixvedor.it.";
+            definition.Principal.UserId = sid; definition.Principal.LogonType = 3; definition.Principal.RunLevel = 0;
+            definition.Settings.StartWhenAvailable = true; definition.Settings.DisallowStartIfOnBatteries = false;
+            definition.Settings.StopIfGoingOnBatteries = false; definition.Settings.MultipleInstances = 2;
+            definition.Settings.ExecutionTimeLimit = "PT45M";
+            dynamic clock = definition.Triggers.Create(1);
             // Local time with no offset, two minutes from now, so the first run falls soon after
             // registration.
             clock.StartBoundary = DateTime.Now.AddMinutes(2).ToString("yyyy-MM-dd'T'HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture);
             clock.Repetition.Interval = "PT1H";
             // Adds a logon trigger for the same user, delayed two minutes after sign-in.
-            if (atLogin) { var logon = d.Triggers.Create(9); logon.UserId = sid; logon.Delay = "PT2M"; }
-            var action = d.Actions.Create(0); action.Path = Client;
+            if (atLogin) { var logon = definition.Triggers.Create(9); logon.UserId = sid; logon.Delay = "PT2M"; }
+            var action = definition.Actions.Create(0); action.Path = Client;
             action.Arguments = Argument;
             action.WorkingDirectory = Path.GetDirectoryName(Client);
-            return d;
+            return definition;
         }
     }
 }
