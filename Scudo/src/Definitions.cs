@@ -229,8 +229,7 @@ namespace Scudo
         /// </summary>
         internal static void VerifyInstalled(string directory, CancellationToken token)
         {
-            const string key = "<RSAKeyValue><Modulus>sQ3GBdxxorROOTFFrp/Hv/GFV0rxZkXnHYxvVbsrgjfVDmG6UjnyJG6U0b0KbdmpxPP1xMSXBxHaX2hQQSY309NcT+VFh2+wF+nJ/aCEINNpto8bx9t4b6WeEOGdBuhbdR6oIxGizVdNQ8MiJf+nxvX9NwQ/lYQS5sJzoK3+8ux6r8AfKKv2vyzbQOaxoOH+OAeX+ojsyISzucoVqe63i7qaxblNuig+Be/UmYhnyNulCgYVd7pIECaHWaatyOi76+Nar67DPz7gLvq+aksz3Vb5kbPLBApsNtxB8pZdXyv48f4eDS32+OfEokJFLLxhMXQrvVF96b0SH2vMhJwg/9sRRvLna2IqSkH/Ds0dB4KvkNB5dxABfDzE245HktS/KZ5kFtbou+qCE51ZNBhy/GjhU2TeYH4YtRVvkqvJ1bphf38suq/ZUO2GH6WaDUtyldpBE3CFmJoJVmw/XoAkrYWD7M32SBVGAnHes95xxhNlQWPzZeKL3HXyAwiMuhoF</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>";
-            Entry[] catalog = ReadLocal(directory, key);
+            Entry[] catalog = ReadLocal(directory, Updates.PublicKey);
             if (catalog == null)
             {
                 if (ClamScan.LocalPath(Path.Combine(directory, "freshclam.dat"), false) == null) throw BadCatalog();
@@ -412,7 +411,7 @@ namespace Scudo
         /// </summary>
         internal static void Update(string engine, string db, Action<string> progress, CancellationToken token)
         {
-            Refresh(engine, db, "<RSAKeyValue><Modulus>sQ3GBdxxorROOTFFrp/Hv/GFV0rxZkXnHYxvVbsrgjfVDmG6UjnyJG6U0b0KbdmpxPP1xMSXBxHaX2hQQSY309NcT+VFh2+wF+nJ/aCEINNpto8bx9t4b6WeEOGdBuhbdR6oIxGizVdNQ8MiJf+nxvX9NwQ/lYQS5sJzoK3+8ux6r8AfKKv2vyzbQOaxoOH+OAeX+ojsyISzucoVqe63i7qaxblNuig+Be/UmYhnyNulCgYVd7pIECaHWaatyOi76+Nar67DPz7gLvq+aksz3Vb5kbPLBApsNtxB8pZdXyv48f4eDS32+OfEokJFLLxhMXQrvVF96b0SH2vMhJwg/9sRRvLna2IqSkH/Ds0dB4KvkNB5dxABfDzE245HktS/KZ5kFtbou+qCE51ZNBhy/GjhU2TeYH4YtRVvkqvJ1bphf38suq/ZUO2GH6WaDUtyldpBE3CFmJoJVmw/XoAkrYWD7M32SBVGAnHes95xxhNlQWPzZeKL3HXyAwiMuhoF</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>", Download, progress, token);
+            Refresh(engine, db, Updates.PublicKey, Download, progress, token);
         }
 
         internal static void Refresh(string engine, string db, string key, Fetch fetch, Action<string> progress, CancellationToken token)
