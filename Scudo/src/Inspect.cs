@@ -10,7 +10,6 @@
  */
 using System;
 using System.IO;
-using System.Management;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;

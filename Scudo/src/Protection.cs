@@ -17,7 +17,7 @@ using System.Runtime.InteropServices;
 using System.Threading;
 
 namespace Scudo {
-    internal static partial class Protection {
+    internal static class Protection {
         /// <summary>
         /// WMI namespace shared by the status queries, the threat query and the ManagementClass
         /// that Execute builds for commands.
@@ -440,10 +440,6 @@ namespace Scudo {
         }
 
         /// <summary>
-        /// For ComImport interfaces, members map to COM slots by declaration order, so the order
-        /// below must not change.
-        /// </summary>
-        /// <summary>
         /// The Security Center product list coclass, created by Providers and cast to
         /// IWscProductList.
         /// </summary>
@@ -452,6 +448,10 @@ namespace Scudo {
         private class WscProductList {
         }
 
+        /// <summary>
+        /// For ComImport interfaces, members map to COM slots by declaration order, so the order
+        /// below must not change.
+        /// </summary>
         [ComImport]
         [Guid("722A338C-6E8E-4E72-AC27-1417FB0C81C2")]
         [InterfaceType(ComInterfaceType.InterfaceIsDual)]

@@ -269,7 +269,7 @@ namespace Scudo {
         /// </summary>
         private static void Cleanup() {
             try {
-                    DirectoryInfo root = new DirectoryInfo(Staging); if (!root.Exists || !RegularPath(Staging)) return;
+                DirectoryInfo root = new DirectoryInfo(Staging); if (!root.Exists || !RegularPath(Staging)) return;
                 foreach (DirectoryInfo directory in root.EnumerateDirectories())
                     if (directory.CreationTimeUtc < DateTime.UtcNow.AddMinutes(-10)) RemoveStage(directory.FullName);
             } catch (IOException) { } catch (UnauthorizedAccessException) { }
