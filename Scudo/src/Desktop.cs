@@ -306,7 +306,7 @@ namespace Scudo {
                     return;
                 }
                 if (r.action == "schedule") {
-                    object result = await Task.Run(() => (object)schedule.Snapshot());
+                    object result = await Task.Run(() => schedule.Snapshot());
                     Send(new { id, result });
                     return;
                 }

@@ -194,11 +194,11 @@ namespace Scudo {
             if (signer == IntPtr.Zero) return null;
             IntPtr provider = WTHelperGetProvCertFromChain(signer, 0);
             if (provider == IntPtr.Zero) return null;
-            var holder = (CertHeader)Marshal.PtrToStructure(provider, typeof(CertHeader));
+            var header = (CertHeader)Marshal.PtrToStructure(provider, typeof(CertHeader));
             // Rejects a header whose declared size is smaller than the two fields read here.
-            if (holder.size < Marshal.SizeOf(typeof(CertHeader)) ||
-                holder.certificate == IntPtr.Zero) return null;
-            using (var certificate = new X509Certificate2(holder.certificate))
+            if (header.size < Marshal.SizeOf(typeof(CertHeader)) ||
+                header.certificate == IntPtr.Zero) return null;
+            using (var certificate = new X509Certificate2(header.certificate))
                 return certificate.GetNameInfo(X509NameType.SimpleName, false);
         }
 
@@ -206,7 +206,7 @@ namespace Scudo {
             // Generic Authenticode verify action; ui 2 means no user interface, choice 1 selects a
             // file, and action 1 verifies and keeps state for the close call.
             Guid action = new Guid("{00AAC56B-CD44-11D0-8CC2-00C04FC295EE}");
-            var caller = new TrustFile {
+            var info = new TrustFile {
                 size = (uint)Marshal.SizeOf(typeof(TrustFile)),
                 path = Marshal.StringToCoTaskMemUni(stream.Name),
                 handle = stream.SafeFileHandle.DangerousGetHandle()
@@ -218,8 +218,8 @@ namespace Scudo {
             try {
                 // WINTRUST_DATA points at an unmanaged copy of the file-info structure, so it is
                 // allocated and filled before the call.
-                data.file = Marshal.AllocCoTaskMem((int)caller.size);
-                Marshal.StructureToPtr(caller, data.file, false);
+                data.file = Marshal.AllocCoTaskMem((int)info.size);
+                Marshal.StructureToPtr(info, data.file, false);
                 int result = WinVerifyTrust(new IntPtr(-1), ref action, ref data);
                 try {
                     switch ((uint)result) {
@@ -256,7 +256,7 @@ namespace Scudo {
             } catch (CryptographicException) {
             } finally {
                 // Both frees run even when the call failed or allocation never happened.
-                Marshal.FreeCoTaskMem(caller.path);
+                Marshal.FreeCoTaskMem(info.path);
                 Marshal.FreeCoTaskMem(data.file);
                 GC.KeepAlive(stream);
             }

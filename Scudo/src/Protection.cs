@@ -390,8 +390,8 @@ namespace Scudo {
                     return Result(false, snapshot.Message);
                 string method = update ? "Update" : "Start";
                 string className = update ? "MSFT_MpSignature" : "MSFT_MpScan";
-                using (var scope = new ManagementClass(Defender, className, null))
-                using (var input = scope.GetMethodParameters(method)) {
+                using (var wmiClass = new ManagementClass(Defender, className, null))
+                using (var input = wmiClass.GetMethodParameters(method)) {
                     if (!update) {
                         // "quick" maps to 1, "full" to 2, and "file" or "folder" to 3, with
                         // ScanPath set only for the last two.
@@ -400,7 +400,7 @@ namespace Scudo {
                         if (kind == "file" || kind == "folder")
                             input["ScanPath"] = path;
                     }
-                    using (var output = scope.InvokeMethod(method, input, null)) {
+                    using (var output = wmiClass.InvokeMethod(method, input, null)) {
                         // A missing output or ReturnValue is reported as unconfirmed, not as
                         // success.
                         if (output == null || output["ReturnValue"] == null)

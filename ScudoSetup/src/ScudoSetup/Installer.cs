@@ -91,8 +91,8 @@ namespace ScudoSetup {
             return label;
         }
 
-        internal Wizard(Deployment plan, bool upgrading, bool removing) {
-            install = plan;
+        internal Wizard(Deployment deployment, bool upgrading, bool removing) {
+            install = deployment;
             update = upgrading;
             remove = removing;
             desktop = new CheckBox();
@@ -279,10 +279,10 @@ namespace ScudoSetup {
                 bool removeOnly = args.Length == 1 && args[0] == "/uninstall";
                 bool update = args.Length == 1 && args[0] == "/update";
                 if (args.Length != 0 && !removeOnly && !update) return 2;
-                Deployment plan = new Deployment();
+                Deployment deployment = new Deployment();
                 // Outside update mode, StartTemporaryUninstaller returning true ends this process
                 // with success and without showing any UI.
-                if (!update && plan.StartTemporaryUninstaller()) return 0;
+                if (!update && deployment.StartTemporaryUninstaller()) return 0;
                 bool fresh;
                 // The Local\ prefix limits the mutex to the current logon session. fresh is false
                 // when another setup instance already owns it.
@@ -290,7 +290,7 @@ namespace ScudoSetup {
                     // The duplicate-instance error reaches the outer catch, so it is shown as a
                     // warning and Main returns 1.
                     if (!fresh) throw new IOException("Il programma di installazione di Shield è già aperto.");
-                    try { Application.Run(new Wizard(plan, update, removeOnly)); }
+                    try { Application.Run(new Wizard(deployment, update, removeOnly)); }
                     finally { mutex.ReleaseMutex(); }
                 }
                 return 0;
