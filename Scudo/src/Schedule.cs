@@ -169,12 +169,12 @@ namespace Scudo {
                 }
                 // Flag 2 creates a new task and 4 updates the existing one.
                 int flags = task == null ? 2 : 4;
-                dynamic definition;
-                try { definition = root.RegisterTaskDefinition(name, Definition(service, sid, true), flags, sid, null, 3, null); }
-                catch (UnauthorizedAccessException) { definition = root.RegisterTaskDefinition(name, Definition(service, sid, false), flags, sid, null, 3, null); }
+                dynamic registered;
+                try { registered = root.RegisterTaskDefinition(name, Definition(service, sid, true), flags, sid, null, 3, null); }
+                catch (UnauthorizedAccessException) { registered = root.RegisterTaskDefinition(name, Definition(service, sid, false), flags, sid, null, 3, null); }
                 // The result is the enabled state Task Scheduler reports back, which becomes
                 // plan.registered.
-                return (bool)definition.Enabled;
+                return (bool)registered.Enabled;
             }
             finally { Marshal.FinalReleaseComObject(service); }
         }
